@@ -161,6 +161,17 @@ namespace ToDoBattle
             }
         }
 
+        private void JoinRoom()
+        {
+            string code = roomInput.Trim();
+            if (code == "")
+            {
+                Notice("Введите код приглашения.");
+                return;
+            }
+            Begin(network: true, new DesktopCommand { kind = "join", room = code, name = nickname, skin = catalog.skins[skinIndex].id });
+        }
+
         private void OpenSocket()
         {
             link = new DesktopLink(new Uri("wss://battle.example/play"), token);
