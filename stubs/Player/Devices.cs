@@ -23,6 +23,8 @@ sealed class Devices {
     public void Frame() {
         foreach (var key in pressed) Input.Release(key);
         pressed.Clear();
+        // Nothing is on screen before the first frame has run.
+        if (Engine.frame == 1) return;
         while (Time.realtimeSinceStartup >= resumeAt && lines.TryDequeue(out var line)) Run(line.Trim());
     }
 
