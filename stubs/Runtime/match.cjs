@@ -56,6 +56,7 @@ class Room {
     const map = this.map === 'auto' ? pick(this.catalog.maps) : this.catalog.maps.find((m) => m.id === this.map);
     this.map = map.id;
     this.layout = JSON.parse(map.layout);
+    this.free = null;
     this.stats = {};
     this.round = 0;
     this.next();
@@ -98,9 +99,9 @@ class Room {
     delete this.offers[id];
   }
 
-  blocked(x, y) {
-    const { w, h, walls } = this.layout;
-    return x < RADIUS || y < RADIUS || x > w - RADIUS || y > h - RADIUS || walls.some((wall) => gap(x, y, wall) < RADIUS);
+  blocked(x, y, margin = 0) {
+    const { w, h, walls } = this.layout, r = RADIUS + margin;
+    return x < r || y < r || x > w - r || y > h - r || walls.some((wall) => gap(x, y, wall) < r);
   }
 
   cue(type, p, x, y, a) {
@@ -120,8 +121,35 @@ class Room {
     const target = pool.sort((p, q) => Math.hypot(p.x - bot.x, p.y - bot.y) - Math.hypot(q.x - bot.x, q.y - bot.y))[0];
     if (!target) return { x: 0, y: 0, angle: bot.t, fire: false };
     const dx = target.x - bot.x, dy = target.y - bot.y, far = Math.hypot(dx, dy);
-    return { x: far > 120 ? Math.sign(Math.round(dx / 40)) : 0, y: far > 120 ? Math.sign(Math.round(dy / 40)) : 0,
-      angle: Math.atan2(dy, dx), fire: far < 260 };
+    const clear = !this.layout.walls.some((w) => this.crosses(bot, target, w));
+    let x = 0, y = 0;
+    if (far > 120 || !clear) [x, y] = this.route(bot, target);
+    else if (far < 60) [x, y] = [-Math.sign(dx), -Math.sign(dy)];
+    return { x, y, angle: Math.atan2(dy, dx), fire: far < 260 };
+  }
+
+  /** Whether a shot between two tanks would meet a wall (sampled every 8 units). */
+  crosses(a, b, wall) {
+    const steps = Math.ceil(Math.hypot(b.x - a.x, b.y - a.y) / 8);
+    for (let i = 1; i < steps; i++) if (gap(a.x + (b.x - a.x) * i / steps, a.y + (b.y - a.y) * i / steps, wall) <= 6) return true;
+    return false;
+  }
+
+  /** The way round the walls: a step toward the neighbouring 20-unit cell nearest the target. */
+  route(bot, target) {
+    const C = 20, cols = Math.ceil(this.layout.w / C), rows = Math.ceil(this.layout.h / C);
+    const cell = (x, y) => Math.min(rows - 1, Math.floor(y / C)) * cols + Math.min(cols - 1, Math.floor(x / C));
+    if (!this.free) this.free = Array.from({ length: cols * rows }, (_, i) => !this.blocked((i % cols + 0.5) * C, (Math.floor(i / cols) + 0.5) * C, 3));
+    const dist = new Int32Array(cols * rows).fill(-1), queue = [cell(target.x, target.y)];
+    dist[queue[0]] = 0;
+    const near = (i) => [i % cols > 0 && i - 1, i % cols < cols - 1 && i + 1, i - cols, i + cols].filter((n) => n !== false && n >= 0 && n < cols * rows);
+    for (let k = 0; k < queue.length; k++) for (const n of near(queue[k])) if (dist[n] < 0 && this.free[n]) dist[n] = dist[queue[k]] + 1, queue.push(n);
+    const own = cell(bot.x, bot.y), centre = (i) => [(i % cols + 0.5) * C, (Math.floor(i / cols) + 0.5) * C];
+    const best = near(own).filter((n) => dist[n] >= 0).sort((a, b) => dist[a] - dist[b])[0];
+    if (best === undefined) return [Math.sign(Math.round((target.x - bot.x) / 40)), Math.sign(Math.round((target.y - bot.y) / 40))];
+    // It moves along the step to the next cell and lines up across it with its own cell, so it never catches a corner.
+    const [ox, oy] = centre(own), [nx, ny] = centre(best), toward = (d) => (Math.abs(d) < 2.5 ? 0 : Math.sign(d));
+    return nx !== ox ? [Math.sign(nx - ox), toward(oy - bot.y)] : [toward(ox - bot.x), Math.sign(ny - oy)];
   }
 
   fight(live) {

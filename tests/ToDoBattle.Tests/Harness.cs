@@ -138,7 +138,14 @@ namespace ToDoBattle.Tests
         internal string ScreenWith(string text, double seconds = 20)
         {
             string shown = "";
-            Until(() => (shown = Screen()).Contains(text), text + " on screen:\n" + shown, seconds);
+            try
+            {
+                Until(() => (shown = Screen()).Contains(text), text, seconds);
+            }
+            catch (TimeoutException)
+            {
+                throw new TimeoutException("Waited for " + text + " on screen:\n" + shown);
+            }
             return shown;
         }
 
