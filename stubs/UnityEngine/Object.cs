@@ -8,7 +8,12 @@ using System.Reflection;
 namespace UnityEngine {
     public class Object {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string label = "";
+        /// <summary>A component's name is its GameObject's, as in Unity.</summary>
+        public string name {
+            get => this is Component c && c.owner != null ? c.owner.name : label;
+            set { if (this is Component c && c.owner != null) c.owner.name = value; else label = value; }
+        }
 
         static bool Dead(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public static implicit operator bool(Object o) => !Dead(o);
