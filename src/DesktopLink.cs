@@ -161,8 +161,9 @@ namespace ToDoBattle
 
         private void Fail(string message)
         {
-            // After Dispose, errors caused by the shutdown are not reported.
-            if (!closed)
+            // After Dispose, errors caused by the shutdown are not reported, and the first failure
+            // stands: the sender's cancellation after a close must not replace the close reason.
+            if (!closed && Failure == null)
             {
                 Failure = message;
             }

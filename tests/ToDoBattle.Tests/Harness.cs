@@ -211,12 +211,16 @@ namespace ToDoBattle.Tests
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 UseShellExecute = false
             };
             process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.BeginOutputReadLine();
-            Game.Until(() => { lock (lines) return lines.Contains("listening on 127.0.0.1:443"); }, "the online stand-in", 120);
+            process.BeginErrorReadLine();
+            Game.Until(() => { lock (lines) return lines.Contains("listening on 127.0.0.1:443") || process.HasExited; }, "the online stand-in", 120);
+            lock (lines) Assert.True(lines.Contains("listening on 127.0.0.1:443"), string.Join("\n", lines));
         }
 
         internal void Command(string command)
