@@ -67,12 +67,13 @@ class Room {
     Object.assign(this, { phase: 'countdown', left: 3, clock: 0, winner: '', shots: [], zones: [], offers: {}, inputs: {}, ending: -1 });
     const crews = this.roster.filter((m) => m.online).map((m) => ({ id: m.id, name: m.name, skin: m.skin, bot: false }));
     for (let i = 1; i <= this.bots; i++) crews.push({ id: 'bot' + i, name: 'Бот ' + i, skin: pick(this.catalog.skins).id, bot: true });
-    this.players = crews.slice(0, 12).map((crew) => {
+    this.players = [];
+    for (const crew of crews.slice(0, 12)) {
       const stat = this.stats[crew.id] = this.stats[crew.id] || { score: 0, cards: [], ability: '' };
       const [x, y] = this.spawn();
-      return Object.assign(crew, { x, y, a: 0, t: 0, hp: HP, maxHp: HP, vx: 0, vy: 0, dash: 0, dashCd: 0, pulseCd: 0,
-        guard: 0, cards: stat.cards, ability: stat.ability, score: stat.score, reload: 0 });
-    });
+      this.players.push(Object.assign(crew, { x, y, a: 0, t: 0, hp: HP, maxHp: HP, vx: 0, vy: 0, dash: 0, dashCd: 0, pulseCd: 0,
+        guard: 0, cards: stat.cards, ability: stat.ability, score: stat.score, reload: 0 }));
+    }
   }
 
   /** A place at least 100 from the map's edges, 40 from walls and apart from the tanks placed so far. */
@@ -82,7 +83,7 @@ class Room {
     for (let tries = 0; tries < 300; tries++) {
       x = 100 + Math.random() * (w - 200);
       y = 100 + Math.random() * (h - 200);
-      if (walls.every((wall) => gap(x, y, wall) >= 40) && (this.players || []).every((p) => Math.hypot(p.x - x, p.y - y) > 60)) break;
+      if (walls.every((wall) => gap(x, y, wall) >= 40) && this.players.every((p) => Math.hypot(p.x - x, p.y - y) > 60)) break;
     }
     return [x, y];
   }

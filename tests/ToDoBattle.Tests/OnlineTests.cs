@@ -34,7 +34,7 @@ namespace ToDoBattle.Tests
         private static Game Guest(string code)
         {
             var guest = new Game(Game.HomeWith("{\"pilot\":\"Гость\"}"));
-            guest.Send("click Играть с друзьями", "type " + code, "click Войти по коду");
+            guest.Send("click Играть с друзьями", "type   " + code, "click Войти по коду");
             Server.Visit(guest);
             return guest;
         }
