@@ -65,9 +65,10 @@ namespace ToDoBattle.Tests
         {
             using var game = Fighting("{\"bots\":1}");
             var start = Game.Pilot(game.Latest());
-            game.Send("mouse 1270 360", "hold W", "hold Mouse0", "hold Mouse1", "wait 0.5", "release W", "hold RightArrow", "mouse 10 360", "wait 0.5", "release RightArrow", "press Space", "wait 0.2");
-            Game.Until(() => Game.Pilot(game.Latest()).GetProperty("dashCd").GetSingle() > 0, "the dash");
+            game.Send("mouse 1270 360", "hold W", "hold Mouse0", "hold Mouse1", "press Space", "wait 0.3", "release W", "hold RightArrow", "mouse 10 360", "wait 0.3", "release RightArrow");
+            Assert.Contains("Рывок   ", game.ScreenWith("Рывок   "));
             var states = game.States();
+            Assert.Contains(states, s => Game.Pilot(s).GetProperty("dashCd").GetSingle() > 0);
             Assert.Contains(states, s => Game.Pilot(s).GetProperty("y").GetSingle() < start.GetProperty("y").GetSingle() - 20);
             Assert.Contains(states, s => Game.Pilot(s).GetProperty("x").GetSingle() > start.GetProperty("x").GetSingle() + 20);
             Assert.Contains(states, s => s.GetProperty("events").EnumerateArray().Any(e => e.GetProperty("type").GetString() == "fire" && e.GetProperty("p").GetString() == "pilot"));
@@ -75,7 +76,6 @@ namespace ToDoBattle.Tests
             var aims = Inputs(game).Where(c => c.GetProperty("aim").GetBoolean()).Select(c => Math.Cos(c.GetProperty("angle").GetSingle())).ToArray();
             Assert.Contains(aims, cos => cos > .5);
             Assert.Contains(aims, cos => cos < -.5);
-            Assert.Contains("Рывок   ", game.Screen());
         }
 
         [Fact]
