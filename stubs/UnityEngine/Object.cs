@@ -128,8 +128,10 @@ namespace UnityEngine {
 
         public void SetActive(bool value) => activeSelf = value;
 
-        public T AddComponent<T>() where T : Component {
-            var component = (T)Activator.CreateInstance(typeof(T), true);
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        internal Component AddComponent(Type type) {
+            var component = (Component)Activator.CreateInstance(type, true);
             component.owner = this;
             components.Add(component);
             if (component is ParticleSystem) AddComponent<ParticleSystemRenderer>();

@@ -48,7 +48,7 @@ namespace UnityEngine {
             Components(root, json.RootElement, fields);
             foreach (var (owner, spec) in fields) {
                 var kind = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetTypes().FirstOrDefault(t => t.Name == spec.GetProperty("type").GetString())).First(t => t != null);
-                var added = (Component)typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(kind).Invoke(owner, null);
+                var added = owner.AddComponent(kind);
                 foreach (var property in spec.EnumerateObject()) {
                     var field = kind.GetField(property.Name);
                     if (field == null) continue;
