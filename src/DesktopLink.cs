@@ -24,6 +24,10 @@ namespace ToDoBattle
         /// </summary>
         private readonly BlockingCollection<string> outgoing = new BlockingCollection<string>(64);
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
+        /// <summary>
+        /// Writes the outgoing lines to the simulator or the socket. Null until it starts.
+        /// </summary>
+        private volatile Task sender;
         internal string Failure { get; private set; }
 
         public DesktopLink(string directory)
@@ -66,13 +70,13 @@ namespace ToDoBattle
             // fills up and stalls the child.
             simulator.BeginOutputReadLine();
             simulator.BeginErrorReadLine();
-            Task.Run(() =>
+            sender = Task.Run(() =>
             {
                 try
                 {
                     // No byte-order mark, so the first line starts with the message itself.
-                    // AutoFlush delivers each line at once.
-                    using (var writer = new StreamWriter(simulator.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true })
+                    // AutoFlush delivers each line at once. The pipe is left open for Dispose to close.
+                    using (var writer = new StreamWriter(simulator.StandardInput.BaseStream, new UTF8Encoding(false), 1024, true) { AutoFlush = true })
                     {
                         foreach (var item in outgoing.GetConsumingEnumerable(stop.Token))
                         {
@@ -105,7 +109,7 @@ namespace ToDoBattle
                         connectLimit.CancelAfter(TimeSpan.FromSeconds(15));
                         await socket.ConnectAsync(address, connectLimit.Token).ConfigureAwait(false);
                     }
-                    Task sender = Task.Run(async () =>
+                    sender = Task.Run(async () =>
                     {
                         try
                         {
@@ -183,8 +187,10 @@ namespace ToDoBattle
         {
             // Set first so the cancellations and aborts below are not reported as failures.
             closed = true;
-            stop.Cancel();
+            // The lines already queued, such as leave, go out first, for at most 350 ms.
             outgoing.CompleteAdding();
+            sender?.Wait(350);
+            stop.Cancel();
             if (socket != null)
             {
                 socket.Abort();

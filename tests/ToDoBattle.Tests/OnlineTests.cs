@@ -82,7 +82,7 @@ namespace ToDoBattle.Tests
         }
 
         [Fact]
-        public void HostStepsBotsAndArenaCopiesTheCodeAndLeaves()
+        public void HostStepsBotsAndArenaCopiesTheCodeAndLeavesTheRoomToTheGuest()
         {
             using var game = Host();
             var screen = game.ScreenWith("создатель");
@@ -91,9 +91,13 @@ namespace ToDoBattle.Tests
             game.Send("click › #1", "wait 0.3", "click › #2");
             screen = game.ScreenWith("Причал");
             Assert.Contains("\n              4\n", screen);
-            Assert.Matches("^[0-9A-F]{6}$", Code(game));
+            var code = Code(game);
+            Assert.Matches("^[0-9A-F]{6}$", code);
+            using var guest = Guest(code);
+            game.ScreenWith("Гость");
             game.Send("click Выйти из комнаты");
             game.ScreenWith("Комнаты");
+            Assert.Contains("[Начать бой]", guest.ScreenWith("Начать бой", 5));
         }
 
         [Fact]
