@@ -54,10 +54,11 @@ namespace ToDoBattle.Tests
             var screen = game.ScreenWith("РАУНД 1");
             Assert.Contains("Раунд 1  /  Депо", screen);
             game.WaitState(s => s.GetProperty("phase").GetString() == "fight", "the fight");
-            screen = game.ScreenWith("Рывок готов");
+            // The trace holds the fight a moment before the client shows it: the banner must go.
+            Game.Until(() => !(screen = game.Screen()).Contains("РАУНД 1"), "the countdown banner to go", 5);
+            Assert.Contains("Рывок готов", screen);
             Assert.Contains(" / 100   БРОНЯ", screen);
             Assert.Contains("На ходу  3 / 3", screen);
-            Assert.DoesNotContain("РАУНД 1", screen);
         }
 
         [Fact]
