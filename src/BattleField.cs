@@ -133,12 +133,13 @@ namespace ToDoBattle {
             List<int> tops = new List<int>();
 
             // Every quad gets its own four vertices, so RecalculateNormals keeps faces flat
-            // instead of smoothing across corners.
+            // instead of smoothing across corners. a, b, c, e run counter-clockwise seen from
+            // outside, so the triangles take them the other way round to face out.
             void Face(Vector3 a, Vector3 b, Vector3 c, Vector3 e, List<int> indices) {
                 int s = vertices.Count;
                 vertices.Add(a); vertices.Add(b); vertices.Add(c); vertices.Add(e);
                 uv.Add(Vector2.zero); uv.Add(Vector2.right); uv.Add(Vector2.one); uv.Add(Vector2.up);
-                indices.AddRange(new[] { s, s + 1, s + 2, s, s + 2, s + 3 });
+                indices.AddRange(new[] { s, s + 2, s + 1, s, s + 3, s + 2 });
             }
 
             void Stone(float x, float z, float sx, float sz, float bottom, float top) {

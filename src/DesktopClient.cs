@@ -406,6 +406,8 @@ namespace ToDoBattle
                 }
                 else if (modal != null)
                 {
+                    // Closing the settings this way restores an empty name too, as the done button does.
+                    if (nickname == "") { nickname = "Танкист"; SaveConfig(); }
                     modal = null;
                     Draw();
                 }
@@ -1186,7 +1188,8 @@ namespace ToDoBattle
 
         private void UpdateHud()
         {
-            if (screen != "battle" || state == null || roundLabel == null) return;
+            // A frame whose map is not in the catalog was not drawn, and neither is its HUD.
+            if (screen != "battle" || state == null || roundLabel == null || !maps.ContainsKey(state.map)) return;
             roundLabel.text = "Раунд " + state.round + "  /  " + maps[state.map].name;
             // The warning appears only once the clock passes 34.
             clockLabel.text = state.clock > 34 ? "Кольцо сужается" : "";

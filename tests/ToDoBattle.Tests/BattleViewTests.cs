@@ -34,6 +34,28 @@ namespace ToDoBattle.Tests
             var spare = Field<ICollection>(view, "spareShells");
             var actors = Field<IDictionary>(view, "actors");
             Assert.Equal(6, barriers.Count);
+            // The two short stone walls are built meshes: every side of each stone faces out of it, as the tops face up.
+            var built = barriers.SelectMany(b => b.GetComponentsInChildren<MeshFilter>(true)).Select(f => f.sharedMesh).Where(m => m.name == "Capstones").ToList();
+            Assert.Equal(2, built.Count);
+            foreach (var mesh in built)
+            {
+                var points = mesh.vertices;
+                var corners = mesh.triangles.Select(i => points[i]).ToList();
+                // Each stone has 8 side quads (48 corners), sides first, then 6 top triangles (18 corners).
+                for (int stone = 0; stone < corners.Count / 66; stone++)
+                {
+                    var sides = corners.GetRange(stone * 48, 48);
+                    float cx = sides.Average(p => p.x), cz = sides.Average(p => p.z);
+                    for (int t = 0; t < 48; t += 3)
+                    {
+                        Vector3 a = sides[t], b = sides[t + 1], c = sides[t + 2];
+                        // The front face's normal, (b - a) x (c - a), in x and z.
+                        float nx = (b.y - a.y) * (c.z - a.z) - (b.z - a.z) * (c.y - a.y);
+                        float nz = (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x);
+                        Assert.True(nx * ((a.x + b.x + c.x) / 3 - cx) + nz * ((a.z + b.z + c.z) / 3 - cz) > 0);
+                    }
+                }
+            }
 
             view.ApplyFrame(Frame(Tank("a", "fork") + "," + Tank("b", "rear"), "0,2,3,4,5", "{\"id\":1,\"kind\":\"mine\",\"r\":14}", "{\"id\":7,\"x\":10,\"y\":10,\"vx\":1,\"r\":4}", 35));
             Assert.Equal(new[] { true, false, true, true, true, true }, barriers.Select(b => b.activeSelf));
