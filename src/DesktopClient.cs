@@ -1189,8 +1189,8 @@ namespace ToDoBattle
         private void UpdateHud()
         {
             // A frame whose map is not in the catalog was not drawn, and neither is its HUD.
-            if (screen != "battle" || state == null || roundLabel == null || !maps.ContainsKey(state.map)) return;
-            roundLabel.text = "Раунд " + state.round + "  /  " + maps[state.map].name;
+            if (screen != "battle" || state == null || roundLabel == null || !maps.TryGetValue(state.map, out var map)) return;
+            roundLabel.text = "Раунд " + state.round + "  /  " + map.name;
             // The warning appears only once the clock passes 34.
             clockLabel.text = state.clock > 34 ? "Кольцо сужается" : "";
             clockLabel.style.display = clockLabel.text == "" ? DisplayStyle.None : DisplayStyle.Flex;
