@@ -41,7 +41,7 @@ namespace ToDoBattle.Tests
             {
                 var points = mesh.vertices;
                 var corners = mesh.triangles.Select(i => points[i]).ToList();
-                // Each stone has 8 side quads (48 corners), sides first, then 6 top triangles (18 corners).
+                // triangles lists the sides submesh first, 8 quads (48 corners) a stone, then the tops, 6 triangles (18 corners) a stone.
                 for (int stone = 0; stone < corners.Count / 66; stone++)
                 {
                     var sides = corners.GetRange(stone * 48, 48);
