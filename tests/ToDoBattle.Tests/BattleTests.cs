@@ -9,7 +9,7 @@ namespace ToDoBattle.Tests
 {
     public class BattleTests
     {
-        private static readonly JsonElement Catalog =
+        internal static readonly JsonElement Catalog =
             JsonDocument.Parse(File.ReadAllText(Path.Combine(Game.Root, "src", "Resources", "DesktopCatalog.json"))).RootElement;
 
         /// <summary>A traced offline battle with the saved settings given.</summary>
@@ -116,10 +116,11 @@ namespace ToDoBattle.Tests
             string card = PickCard(game);
             var state = game.WaitState(s => s.GetProperty("round").GetInt32() == 2 && s.GetProperty("phase").GetString() == "fight", "round 2", 40);
             Assert.Contains(card, Game.Pilot(state).GetProperty("cards").EnumerateArray().Select(c => c.GetString()));
-            Assert.Equal("ability", Catalog.GetProperty("cards").EnumerateArray().First(c => c.GetProperty("id").GetString() == card).GetProperty("slot").GetString());
+            var entry = Catalog.GetProperty("cards").EnumerateArray().First(c => c.GetProperty("id").GetString() == card);
+            Assert.Equal("ability", entry.GetProperty("slot").GetString());
             game.Send("press Q");
             game.WaitState(s => s.GetProperty("events").EnumerateArray().Any(e => e.GetProperty("type").GetString() == card && e.GetProperty("p").GetString() == "pilot"), "the ability");
-            var name = Catalog.GetProperty("cards").EnumerateArray().First(c => c.GetProperty("id").GetString() == card).GetProperty("name").GetString();
+            var name = entry.GetProperty("name").GetString();
             Assert.Contains("\n      " + name, game.ScreenWith(name));
         }
 

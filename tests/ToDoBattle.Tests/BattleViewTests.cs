@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.Json;
 using UnityEngine;
 using Xunit;
 
@@ -26,8 +25,7 @@ namespace ToDoBattle.Tests
         {
             Engine.dataPath = Path.Combine(Game.Built, "Data");
             var view = new GameObject("Battle").AddComponent<BattleView>();
-            var catalog = JsonDocument.Parse(File.ReadAllText(Path.Combine(Game.Root, "src", "Resources", "DesktopCatalog.json"))).RootElement;
-            view.LoadMap(catalog.GetProperty("maps")[0].GetProperty("layout").GetString());
+            view.LoadMap(BattleTests.Catalog.GetProperty("maps")[0].GetProperty("layout").GetString());
             var barriers = Field<List<GameObject>>(view, "barriers");
             var zones = Field<Dictionary<int, Transform>>(view, "zones");
             var shells = Field<IDictionary>(view, "shells");
