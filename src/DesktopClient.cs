@@ -583,14 +583,14 @@ namespace ToDoBattle
             // This matches the literal "s":{ with no whitespace, and only its first occurrence. If
             // it is missing or unbalanced, a FormatException is thrown, and Update turns that into
             // a return home.
-            int value = envelope.IndexOf("\"s\":{", StringComparison.Ordinal);
-            if (value < 0) throw new FormatException("Missing match state");
-            // Skipping the four characters of "s": leaves value on the opening brace. For
+            int start = envelope.IndexOf("\"s\":{", StringComparison.Ordinal);
+            if (start < 0) throw new FormatException("Missing match state");
+            // Skipping the four characters of "s": leaves start on the opening brace. For
             // {"kind":"state","s":{"a":{}}} the result is {"a":{}}.
-            value += 4;
+            start += 4;
             int depth = 0;
             bool inString = false;
-            for (int i = value; i < envelope.Length; i++)
+            for (int i = start; i < envelope.Length; i++)
             {
                 char c = envelope[i];
                 if (inString)
@@ -603,7 +603,7 @@ namespace ToDoBattle
                 }
                 if (c == '"') inString = true;
                 else if (c == '{') depth++;
-                else if (c == '}' && --depth == 0) return envelope.Substring(value, i - value + 1);
+                else if (c == '}' && --depth == 0) return envelope.Substring(start, i - start + 1);
             }
             throw new FormatException("Incomplete match state");
         }
