@@ -1290,11 +1290,10 @@ namespace ToDoBattle
         {
             // Any modal other than settings, help or pair is shown as the match menu, including in
             // the lobby.
-            string kind = modal;
             overlay = Node(root, "veil");
             var card = Node(overlay, "modal");
-            if (kind == "settings") { Settings(card); return; }
-            if (kind == "help")
+            if (modal == "settings") { Settings(card); return; }
+            if (modal == "help")
             {
                 Copy(card, "Управление", "section-title");
                 foreach (var pair in new[] { ("W A S D", "Движение корпуса"), ("ПКМ", "Удерживай для независимого поворота башни"),
@@ -1307,7 +1306,7 @@ namespace ToDoBattle
                 Button(card, "Понятно", () => { modal = null; Draw(); }, "primary");
                 return;
             }
-            if (kind == "pair")
+            if (modal == "pair")
             {
                 Copy(card, "GARRIZA", "eyebrow");
                 Copy(card, "Вход в игру", "section-title");
