@@ -1167,7 +1167,7 @@ namespace ToDoBattle
             if (self != null)
             {
                 var card = Node(bottom, "hull");
-                var skin = skins.TryGetValue(self.skin, out var paint) ? paint : catalog.skins[0];
+                var skin = skins.TryGetValue(self.skin, out var ownSkin) ? ownSkin : catalog.skins[0];
                 Portrait(card, skin, "hud-portrait");
                 var info = Node(card, "hull-info");
                 hpText = Copy(info, "", "vital");
