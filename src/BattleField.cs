@@ -7,7 +7,7 @@ namespace ToDoBattle {
         /// The ratio ProjectDepth / ProjectHeight is about 1.376. Painted multiplies it by a
         /// footprint depth and adds the result to the prop's height.
         /// </summary>
-        const float ProjectDepth = 0.809017F;
+        internal const float ProjectDepth = 0.809017F;
         const float ProjectHeight = 0.587785F;
 
         /// <summary>

@@ -159,9 +159,9 @@ public sealed class BattleView : MonoBehaviour {
 		framedAspect = aspect;
 		// The camera looks down at 54 degrees, so ground depth shrinks by sin 54° on screen.
 		// The margin keeps the whole map framed with a ring around it.
-		var diagonal = Mathf.Max((layout.h * .809017f) / .76f, layout.w / (aspect * .88f));
+		var diagonal = Mathf.Max((layout.h * ArenaArt.ProjectDepth) / .76f, layout.w / (aspect * .88f));
 		var groundWidth = diagonal * aspect;
-		var groundDepth = diagonal / .809017f;
+		var groundDepth = diagonal / ArenaArt.ProjectDepth;
 		ArenaCamera.orthographicSize = diagonal * .5f;
 		ground.localScale = new(groundWidth * 1.002f, 1, groundDepth * 1.002f);
 		// Tells the shader how much larger the ground is than the map; about 1.139 across in the
